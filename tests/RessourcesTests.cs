@@ -11,7 +11,7 @@ namespace SolveTro.Tests
     {
         // Les noms que Fenetre passe à Res.
         static readonly string[] NOMS = { "infos.txt", "contrat-licence.txt", "icone.png", "logo.png",
-                                          "sora-400.ttf", "sora-600.ttf", "sora-700.ttf", "mono-400.ttf" };
+                                          "sora-400.ttf", "sora-600.ttf", "sora-700.ttf", "mono-400.ttf", "setup.exe" };
 
         [Fact]
         public void LInstallateurEmbarqueSesRessources()
