@@ -1295,7 +1295,7 @@ namespace SolveTro
             etapeTitreFin();
         }
 
-        void etapeTitreFin() { }
+        void etapeTitreFin() { Title = NOM + " est installé"; }
 
         // ------------------------------------------------ Contrôle et fermeture
 
