@@ -838,6 +838,8 @@ namespace SolveTro
             jauge.Children.Add(jaugeUtil);
             jauge.Children.Add(jaugeProg);
             rail.Child = jauge;
+            // The gauge is scaled again once the rail has its width, and whenever it changes.
+            rail.SizeChanged += delegate { MajEspace(); };
             esp.Children.Add(rail);
             p.Children.Add(Bloc(Module(esp)));
 
@@ -930,10 +932,10 @@ namespace SolveTro
             {
                 DriveInfo d = new DriveInfo(racine);
                 double total = d.TotalSize;
-                // The 650 figure is the gauge width used for the scaling.
-                const double la = 650;
-                // Example: on a 500 Go disk with 200 Go free, the used part is 650 × 300 / 500 =
-                // 390.
+                // The scale is the rail's laid-out width, 0 until the first layout.
+                double la = ((FrameworkElement)((FrameworkElement)jaugeUtil.Parent).Parent).ActualWidth;
+                // Example: on a 500 Go disk with 200 Go free and a 550 rail, the used part is
+                // 550 × 300 / 500 = 330.
                 jaugeUtil.Width = la * (total - libre) / total;
                 // The reserved part is at least 3 wide, so a small install stays visible next to
                 // the used part.
@@ -1224,14 +1226,14 @@ namespace SolveTro
                 ? Environment.SpecialFolder.CommonDesktopDirectory : Environment.SpecialFolder.DesktopDirectory);
             string debut = Environment.GetFolderPath(pourTous
                 ? Environment.SpecialFolder.CommonPrograms : Environment.SpecialFolder.Programs);
-            try
-            {
-                // The shortcuts themselves are expected from setup. Here only the unticked ones
-                // are removed. Deleting a file that is not there raises no error.
-                if (!caseBureau) File.Delete(Path.Combine(menu, NOM + ".lnk"));
-                if (!caseDemarrer) File.Delete(Path.Combine(debut, NOM + ".lnk"));
-            }
-            catch { }
+            // The shortcuts themselves are expected from setup. Here only the unticked ones are
+            // removed. Deleting a file that is not there raises no error. A refused deletion, such
+            // as in the common folders without administrator rights, leaves the shortcut in place:
+            // its box is ticked again, so the final page names it, and the other one is still tried.
+            try { if (!caseBureau) File.Delete(Path.Combine(menu, NOM + ".lnk")); }
+            catch { caseBureau = true; }
+            try { if (!caseDemarrer) File.Delete(Path.Combine(debut, NOM + ".lnk")); }
+            catch { caseDemarrer = true; }
         }
 
         void Echec(string msg)
