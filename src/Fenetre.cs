@@ -459,14 +459,14 @@ namespace SolveTro
                 // Once termine is set, every step, including the last, shows a tick and none is
                 // highlighted.
                 bool fini = i < etape || termine;
-                bool coul = i == etape && !termine;
+                bool courante = i == etape && !termine;
                 Border pastille = new Border
                 {
                     Width = 22,
                     Height = 22,
                     CornerRadius = new CornerRadius(11),
                     BorderThickness = new Thickness(1.5),
-                    BorderBrush = fini || coul ? Coul.Accent : Coul.LigneForte,
+                    BorderBrush = fini || courante ? Coul.Accent : Coul.LigneForte,
                     Background = fini ? Coul.Accent : Coul.Panneau,
                     Margin = new Thickness(0, 0, 10, 0),
                     Child = new TextBlock
@@ -474,7 +474,7 @@ namespace SolveTro
                         Text = fini ? "✓" : (i + 1).ToString(),
                         FontFamily = mono,
                         FontSize = 11,
-                        Foreground = fini ? Coul.Panneau : coul ? Coul.Accent : Coul.Pale,
+                        Foreground = fini ? Coul.Panneau : courante ? Coul.Accent : Coul.Pale,
                         HorizontalAlignment = HorizontalAlignment.Center,
                         VerticalAlignment = VerticalAlignment.Center,
                     },
@@ -485,15 +485,15 @@ namespace SolveTro
                 {
                     Text = ETAPES[i],
                     FontSize = 13,
-                    FontWeight = coul ? FontWeights.SemiBold : FontWeights.Normal,
-                    Foreground = coul ? Coul.Accent : fini ? Coul.Encre : Coul.Pale,
+                    FontWeight = courante ? FontWeights.SemiBold : FontWeights.Normal,
+                    Foreground = courante ? Coul.Accent : fini ? Coul.Encre : Coul.Pale,
                     VerticalAlignment = VerticalAlignment.Center,
                 });
                 listeEtapes.Children.Add(new Border
                 {
                     Padding = new Thickness(8, 7, 8, 7),
                     CornerRadius = new CornerRadius(8),
-                    Background = coul ? Coul.AccentDoux : Brushes.Transparent,
+                    Background = courante ? Coul.AccentDoux : Brushes.Transparent,
                     Margin = new Thickness(0, 0, 0, 2),
                     Child = ligne,
                 });
@@ -747,10 +747,10 @@ namespace SolveTro
             try
             {
                 // The record goes in the per-user local data folder even for an all-users install.
-                string dossielogic = Path.Combine(
+                string dossierDonnees = Path.Combine(
                     Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), NOM);
-                Directory.CreateDirectory(dossielogic);
-                File.WriteAllText(Path.Combine(dossielogic, "acceptation-licence.txt"),
+                Directory.CreateDirectory(dossierDonnees);
+                File.WriteAllText(Path.Combine(dossierDonnees, "acceptation-licence.txt"),
                     "Contrat : " + VERSION_CONTRAT + "\r\n"
                     + "Date : " + DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss zzz") + "\r\n"
                     + "Mécanisme : case cochée dans l'installateur, version " + version + "\r\n");
@@ -1072,11 +1072,11 @@ namespace SolveTro
                 p.Children.Add(sousEtapes[i]);
             }
 
-            StackPanel puce = new StackPanel();
-            puce.Children.Add(T("Le saviez-vous ?", 13, Coul.Encre, FontWeights.SemiBold));
-            puce.Children.Add(T("Chaque expérience propose trois modes : Découverte guidée, Manipulation libre et Évaluation. En évaluation, les grandeurs à trouver sont masquées.",
+            StackPanel astuce = new StackPanel();
+            astuce.Children.Add(T("Le saviez-vous ?", 13, Coul.Encre, FontWeights.SemiBold));
+            astuce.Children.Add(T("Chaque expérience propose trois modes : Découverte guidée, Manipulation libre et Évaluation. En évaluation, les grandeurs à trouver sont masquées.",
                 12.5, Coul.Doux));
-            Border module = Module(puce);
+            Border module = Module(astuce);
             module.Margin = new Thickness(0, 10, 0, 0);
             p.Children.Add(module);
 
@@ -1096,8 +1096,8 @@ namespace SolveTro
         {
             // Each line starts with a 3-character marker, a glyph and two spaces. This strips it
             // to get the phase name back.
-            string base2 = sousEtapes[i].Text.Substring(3);
-            sousEtapes[i].Text = (etat == "fait" ? "✓  " : etat == "cours" ? "●  " : "○  ") + base2;
+            string phase = sousEtapes[i].Text.Substring(3);
+            sousEtapes[i].Text = (etat == "fait" ? "✓  " : etat == "cours" ? "●  " : "○  ") + phase;
             sousEtapes[i].Foreground = etat == "fait" ? Coul.Encre : etat == "cours" ? Coul.Accent : Coul.Pale;
             sousEtapes[i].FontWeight = etat == "cours" ? FontWeights.SemiBold : FontWeights.Normal;
         }
@@ -1179,10 +1179,10 @@ namespace SolveTro
             // The timer stops before the outcome is handled, so Suivre runs only once after the
             // process exits.
             minuterie.Stop();
-            string pouce = Path.Combine(dossier, NOM + ".exe");
+            string executable = Path.Combine(dossier, NOM + ".exe");
             // Success requires both exit code 0 and the main executable in the chosen folder.
             // Either one alone counts as a failure.
-            if (processus.ExitCode != 0 || !File.Exists(pouce))
+            if (processus.ExitCode != 0 || !File.Exists(executable))
             {
                 Echec("L'installation s'est arrêtée (code " + processus.ExitCode + "). "
                     + "Votre ordinateur n'a pas reçu de logiciel complet : réessayez ou choisissez un autre dossier.");
@@ -1222,17 +1222,17 @@ namespace SolveTro
         {
             // Desktop and Start menu folders follow the install scope: the common folders for all
             // users, the user's own otherwise.
-            string menu = Environment.GetFolderPath(pourTous
+            string bureau = Environment.GetFolderPath(pourTous
                 ? Environment.SpecialFolder.CommonDesktopDirectory : Environment.SpecialFolder.DesktopDirectory);
-            string debut = Environment.GetFolderPath(pourTous
+            string demarrer = Environment.GetFolderPath(pourTous
                 ? Environment.SpecialFolder.CommonPrograms : Environment.SpecialFolder.Programs);
             // The shortcuts themselves are expected from setup. Here only the unticked ones are
             // removed. Deleting a file that is not there raises no error. A refused deletion, such
             // as in the common folders without administrator rights, leaves the shortcut in place:
             // its box is ticked again, so the final page names it, and the other one is still tried.
-            try { if (!caseBureau) File.Delete(Path.Combine(menu, NOM + ".lnk")); }
+            try { if (!caseBureau) File.Delete(Path.Combine(bureau, NOM + ".lnk")); }
             catch { caseBureau = true; }
-            try { if (!caseDemarrer) File.Delete(Path.Combine(debut, NOM + ".lnk")); }
+            try { if (!caseDemarrer) File.Delete(Path.Combine(demarrer, NOM + ".lnk")); }
             catch { caseDemarrer = true; }
         }
 
@@ -1262,9 +1262,9 @@ namespace SolveTro
             for (int i = 0; i < conseil.Length; i++)
             {
                 DockPanel l = new DockPanel { Margin = new Thickness(0, 0, 0, 8) };
-                TextBlock brique = new TextBlock { Text = (i + 1).ToString(), FontFamily = mono, FontSize = 13, Foreground = Coul.Accent, FontWeight = FontWeights.SemiBold, Width = 22 };
-                DockPanel.SetDock(brique, Dock.Left);
-                l.Children.Add(brique);
+                TextBlock numero = new TextBlock { Text = (i + 1).ToString(), FontFamily = mono, FontSize = 13, Foreground = Coul.Accent, FontWeight = FontWeights.SemiBold, Width = 22 };
+                DockPanel.SetDock(numero, Dock.Left);
+                l.Children.Add(numero);
                 l.Children.Add(T(conseil[i], 13.5));
                 p.Children.Add(l);
             }
