@@ -137,7 +137,7 @@ namespace SolveTro
             // This handler also catches the custom close button and Alt+F4. While termine is false
             // and the wizard is before the last page, closing is cancelled. Only DemanderQuitter's
             // "Quitter", or reaching PageTermine, sets termine and lets Close through.
-            Closing += delegate(object s, System.ComponentModel.CancelEventArgs e)
+            Closing += delegate(object s, CancelEventArgs e)
             {
                 // LA CROIX ROUGE DE LA COQUILLE : si quelqu'un essaie de fermer l'assistant
                 // en cours de route, on annule la fermeture et on affiche LA MODALE.
@@ -813,8 +813,7 @@ namespace SolveTro
             // MODULE 2 : l'espace sur le disque CHOISI, et le besoin de l'installation.
             StackPanel esp = new StackPanel();
             DockPanel rangee = new DockPanel();
-            TextBlock etquete = T("Espace nécessaire", 12.5, Coul.Doux);
-            rangee.Children.Add(etquete);
+            rangee.Children.Add(T("Espace nécessaire", 12.5, Coul.Doux));
             TextBlock besoin = T(Taille(tailleRequise), 12.5, Coul.Encre, FontWeights.SemiBold);
             besoin.HorizontalAlignment = HorizontalAlignment.Right;
             // The docked-right amount is inserted before the label. In a DockPanel the last child
@@ -908,8 +907,7 @@ namespace SolveTro
             try
             {
                 string racine = Path.GetPathRoot(Path.GetFullPath(dossier));   // RACINE DU DISQUE CHOISI, PAS TOUJOURS LE LECTEUR C.
-                DriveInfo lecteur = new DriveInfo(racine);
-                return lecteur.AvailableFreeSpace;
+                return new DriveInfo(racine).AvailableFreeSpace;
             }
             catch { return -1; }
         }
@@ -990,7 +988,7 @@ namespace SolveTro
             contenu.Children.Add(T(detail, 13, Coul.Doux) );
             // LE DÉTAIL : 4 DE MARGE au-dessus.
             alerte.Child = contenu;
-            ((TextBlock)((StackPanel)alerte.Child).Children[1]).Margin = new Thickness(0, 4, 0, 0);
+            ((TextBlock)contenu.Children[1]).Margin = new Thickness(0, 4, 0, 0);
             p.Children.Add(alerte);
             Button cont = Bouton("Retour", true, retour);
             cont.IsDefault = true;
@@ -1065,7 +1063,7 @@ namespace SolveTro
             }));
 
             string[] phases = { "Vérification de l'ordinateur et préparation", "Copie du logiciel", "Raccourcis et réglages" };
-            for (int i = 0; i < 3; i++)
+            for (int i = 0; i < phases.Length; i++)
             {
                 sousEtapes[i] = T("○  " + phases[i], 13, Coul.Pale);
                 sousEtapes[i].Margin = new Thickness(0, 0, 0, 6);
@@ -1089,7 +1087,7 @@ namespace SolveTro
             Page("Installation en cours…", p, suite);
             // Background priority lets the page render before Lancer starts, so the user sees the
             // progress page first.
-            Dispatcher.BeginInvoke(new Action(Lancer), System.Windows.Threading.DispatcherPriority.Background);
+            Dispatcher.BeginInvoke(new Action(Lancer), DispatcherPriority.Background);
         }
 
         void Sous(int i, string etat)   // etat : fait | cours | attente
@@ -1332,8 +1330,7 @@ namespace SolveTro
                 HorizontalAlignment = HorizontalAlignment.Right,
             };
             // termine is set first so that the Closing handler lets this Close through.
-            Button quitter = BoutonDiscret("Quitter", delegate { termine = true; Close(); });
-            boutons.Children.Add(quitter);
+            boutons.Children.Add(BoutonDiscret("Quitter", delegate { termine = true; Close(); }));
             Button reprendre = Bouton("Continuer l'installation", true, delegate
             {
                 // The dialog is removed and voile cleared, so a later request can open it again.
