@@ -695,7 +695,7 @@ namespace SolveTro
                 }
             }
 
-            // MODULE 1 : le texte du contrat, dans une zone défilante et LIMITÉE EN HAUTEUR ;
+            // Le texte du contrat, dans une zone défilante et LIMITÉE EN HAUTEUR ;
             // les boutons en bas restent visibles tout du long.
             Border module = new Border
             {
@@ -713,7 +713,7 @@ namespace SolveTro
                     Focusable = true,
                 },
             };
-            // module 1b : l'acceptation, dessous
+            // L'acceptation, dessous
             p.Children.Add(module);
 
             // LE BOUTON SE DÉBLOQUE AU CLIC sur la case, jamais au défilement.
@@ -810,7 +810,7 @@ namespace SolveTro
             lig.Children.Add(champ);
             p.Children.Add(lig);
 
-            // MODULE 2 : l'espace sur le disque CHOISI, et le besoin de l'installation.
+            // L'espace sur le disque CHOISI, et le besoin de l'installation.
             StackPanel esp = new StackPanel();
             DockPanel rangee = new DockPanel();
             rangee.Children.Add(T("Espace nécessaire", 12.5, Coul.Doux));
